@@ -20,6 +20,7 @@ public class CSMOInterface
     }
 
 	void OnReturn() {
+		Disconnect();
     }
 
 	public void Disconnect() {
@@ -67,6 +68,7 @@ public class CSMOInterface
 				bSetValue = (bSqlAgentAutoStart != 0);
 
 				m_pServer.JobServer.SqlAgentAutoStart = bSetValue;
+				m_pServer.JobServer.Alter();
             }
         }
     }

@@ -52,7 +52,29 @@ public class CSqlReader
     }
 
 	void OnReturn() {
+		ReleaseServerConnection();
     }
+
+	/// <summary>
+	/// Opens the connection from the connection fields. Returns 1 when it is open and 0 when any
+	/// step throws.
+	/// </summary>
+	public int GetServerConnection() {
+		try {
+			m_pServer.ConnectionContext.ServerInstance = m_strServerName;
+			m_pServer.ConnectionContext.LoginSecure = m_bWinAuthentication;
+			if(!m_bWinAuthentication) {
+				m_pServer.ConnectionContext.Login = m_strLoginName;
+				m_pServer.ConnectionContext.Password = m_strLoginPassword;
+			}
+			m_pServer.ConnectionContext.Connect();
+		}
+		catch(Exception) {
+			return 0;
+		}
+
+		return 1;
+	}
 
 	public void ReleaseServerConnection() {
 		Disconnect();

@@ -1,18 +1,85 @@
 using Xunit;
 
+/// <summary>
+/// Each test starts its own SQL Server stand-in on a free loopback port and joins a CSqlReader to
+/// it as the example does.
+/// </summary>
 public class CSqlReaderTests
 {
-	[Fact]
-	public void NeverConnectedReaderReadsZeroAndChangesNothing() {
+	static CSqlReader Connect(CSqlServerStandIn pStandIn, string strLoginPassword, int nExpected) {
 		CSqlReader pSqlReader = new CSqlReader();
 
-		Assert.Equal(0, pSqlReader.GetVersionMajor());
-		Assert.Equal(0, pSqlReader.GetDatabasesCount());
+		pSqlReader.m_strServerName = "127.0.0.1," + pStandIn.m_nPort;
+		pSqlReader.m_strLoginName = "sa";
+		pSqlReader.m_strLoginPassword = strLoginPassword;
+		Assert.Equal(nExpected, pSqlReader.GetServerConnection());
 
-		pSqlReader.Refresh();
-		pSqlReader.RefreshDatabases();
-		pSqlReader.SetSQLAgentAutoStart(1);
-		pSqlReader.ReleaseServerConnection();
-		pSqlReader.Dispose();
+		return pSqlReader;
+	}
+
+	[Fact]
+	public void WrongPasswordConnectsNotAndReadsZeroAndChangesNothing() {
+		using(CSqlServerStandIn pStandIn = new CSqlServerStandIn(0, "sa", "secret", "16.0.1000", "master", "msdb"))
+		using(CSqlReader pSqlReader = Connect(pStandIn, "wrong", 0)) {
+			Assert.Equal(0, pSqlReader.GetVersionMajor());
+			Assert.Equal(0, pSqlReader.GetDatabasesCount());
+
+			pSqlReader.SetSQLAgentAutoStart(1);
+			Assert.False(pStandIn.m_bAgentAutoStart);
+		}
+	}
+
+	[Fact]
+	public void VersionMajorChangesOnlyOnRefresh() {
+		using(CSqlServerStandIn pStandIn = new CSqlServerStandIn(0, "sa", "secret", "16.0.1000", "master", "msdb"))
+		using(CSqlReader pSqlReader = Connect(pStandIn, "secret", 1)) {
+			Assert.Equal(16, pSqlReader.GetVersionMajor());
+
+			pStandIn.m_strVersion = "15.0.2000";
+			Assert.Equal(16, pSqlReader.GetVersionMajor());
+
+			pSqlReader.Refresh();
+			Assert.Equal(15, pSqlReader.GetVersionMajor());
+		}
+	}
+
+	[Fact]
+	public void DatabasesCountChangesOnlyOnRefreshDatabases() {
+		using(CSqlServerStandIn pStandIn = new CSqlServerStandIn(0, "sa", "secret", "16.0.1000", "master", "tempdb", "model", "msdb"))
+		using(CSqlReader pSqlReader = Connect(pStandIn, "secret", 1)) {
+			Assert.Equal(4, pSqlReader.GetDatabasesCount());
+
+			pStandIn.m_listDatabases.Add("Sales");
+			Assert.Equal(4, pSqlReader.GetDatabasesCount());
+
+			pSqlReader.RefreshDatabases();
+			Assert.Equal(5, pSqlReader.GetDatabasesCount());
+		}
+	}
+
+	[Fact]
+	public void SetSQLAgentAutoStartReachesTheServer() {
+		using(CSqlServerStandIn pStandIn = new CSqlServerStandIn(0, "sa", "secret", "16.0.1000", "master", "msdb"))
+		using(CSqlReader pSqlReader = Connect(pStandIn, "secret", 1)) {
+			pSqlReader.SetSQLAgentAutoStart(1);
+			Assert.True(pStandIn.m_bAgentAutoStart);
+
+			pSqlReader.SetSQLAgentAutoStart(0);
+			Assert.False(pStandIn.m_bAgentAutoStart);
+		}
+	}
+
+	[Fact]
+	public void ReleaseServerConnectionAndDisposeCloseTheConnection() {
+		using(CSqlServerStandIn pStandIn = new CSqlServerStandIn(0, "sa", "secret", "16.0.1000", "master", "msdb")) {
+			CSqlReader pSqlReader = Connect(pStandIn, "secret", 1);
+
+			pSqlReader.ReleaseServerConnection();
+			Assert.Equal(0, pSqlReader.GetVersionMajor());
+
+			pSqlReader = Connect(pStandIn, "secret", 1);
+			pSqlReader.Dispose();
+			Assert.Equal(0, pSqlReader.GetVersionMajor());
+		}
 	}
 }
