@@ -111,11 +111,13 @@ public class CSqlServerStandIn
 		BinaryWriter w = new BinaryWriter(pReply);
 		string[] arrVersion = m_strVersion.Split('.');
 		int nBuild = int.Parse(arrVersion[2]);
+		byte[] arrVersionBytes = { byte.Parse(arrVersion[0]), byte.Parse(arrVersion[1]), (byte)(nBuild >> 8), (byte)nBuild };
 
 		if(0x12 == nType) {
 			// PRELOGIN: VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS, terminator.
 			w.Write(new byte[] { 0, 0, 26, 0, 6, 1, 0, 32, 0, 1, 2, 0, 33, 0, 1, 3, 0, 34, 0, 4, 4, 0, 38, 0, 1, 0xFF });
-			w.Write(new byte[] { byte.Parse(arrVersion[0]), byte.Parse(arrVersion[1]), (byte)(nBuild >> 8), (byte)nBuild, 0, 0, 2, 0, 0, 0, 0, 0, 0 });
+			w.Write(arrVersionBytes);
+			w.Write(new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0 });
 		}
 		else if(0x10 == nType) {
 			// LOGIN7: the user name and the password, whose bytes are stored nibble-swapped, then
@@ -146,7 +148,7 @@ public class CSqlServerStandIn
 				Token(w, 0xAD, b => {
 					b.Write(new byte[] { 1, 0x74, 0, 0, 4 });
 					BVarChar(b, "SqlServerStandIn");
-					b.Write(new byte[] { byte.Parse(arrVersion[0]), byte.Parse(arrVersion[1]), (byte)(nBuild >> 8), (byte)nBuild });
+					b.Write(arrVersionBytes);
 				});
 				Done(w, 0, 0);
 			}
