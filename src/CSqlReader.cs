@@ -178,9 +178,9 @@ public class CSqlReader
 																								if (!(!bEnable_event_class_Progress_Report && ((nTraceID == 1) || (nTraceID == 4) || (nTraceID == 7) || (nTraceID == 10) || (nTraceID == 13) || (nTraceID == 15) || (nTraceID == 17) || (nTraceID == 19) || (nTraceID == 22) || (nTraceID == 25) || (nTraceID == 28) || (nTraceID == 31) || (nTraceID == 33) || (nTraceID == 37) || (nTraceID == 40) || (nTraceID == 43) || (nTraceID == 45) || (nTraceID == 48) || (nTraceID == 49) || (nTraceID == 50) || (nTraceID == 54) || (nTraceID == 56)))) {
 																									if (!(!bEnable_event_class_Objects && ((nTraceID == 2) || (nTraceID == 5) || (nTraceID == 8) || (nTraceID == 11) || (nTraceID == 14) || (nTraceID == 16) || (nTraceID == 18) || (nTraceID == 20) || (nTraceID == 23) || (nTraceID == 26) || (nTraceID == 29) || (nTraceID == 32) || (nTraceID == 34) || (nTraceID == 38) || (nTraceID == 41) || (nTraceID == 44) || (nTraceID == 46) || (nTraceID == 51) || (nTraceID == 55) || (nTraceID == 57)))) {
 																										if (!(!bEnable_event_class_Errors_And_Warnings && ((nTraceID == 3) || (nTraceID == 6) || (nTraceID == 9) || (nTraceID == 12) || (nTraceID == 21) || (nTraceID == 24) || (nTraceID == 27) || (nTraceID == 30) || (nTraceID == 35) || (nTraceID == 36) || (nTraceID == 39) || (nTraceID == 42) || (nTraceID == 47) || (nTraceID == 52) || (nTraceID == 58) || (nTraceID == 59) || (nTraceID == 60) || (nTraceID == 61) || (nTraceID == 62) || (nTraceID == 63)))) {
-																											// ID 53 is kept only when bit 25 is clear. All other
+																											// ID 53 is kept only when bit 25 is set. All other
 																											// IDs pass this level.
-																											if (!bEnable_event_class_Full_Text || (nTraceID != 53)) {
+																											if (bEnable_event_class_Full_Text || (nTraceID != 53)) {
 																												return 1;
 																											}
 																											return 0;
@@ -312,6 +312,10 @@ public class CSqlReader
             }
 			return false;
         }
+		finally {
+			if(null != msg) msg.Dispose();
+			if(null != smtpServer) smtpServer.Dispose();
+		}
 
 		return true;
     }

@@ -1,8 +1,10 @@
+using System.Reflection;
+
 using Xunit;
 
 /// <summary>
-/// Each test starts its own SQL Server stand-in on a free loopback port and joins a CSqlReader to
-/// it as the example does.
+/// Each connection test starts its own SQL Server stand-in on a free loopback port and joins a
+/// CSqlReader to it as the example does.
 /// </summary>
 public class CSqlReaderTests
 {
@@ -80,6 +82,16 @@ public class CSqlReaderTests
 			pSqlReader = Connect(pStandIn, "secret", 1);
 			pSqlReader.Dispose();
 			Assert.Equal(0, pSqlReader.GetVersionMajor());
+		}
+	}
+
+	[Fact]
+	public void FullTextBitKeepsTraceId53() {
+		MethodInfo pFilter = typeof(CSqlReader).GetMethod("FilterByConfiguration", BindingFlags.NonPublic | BindingFlags.Instance);
+
+		using(CSqlReader pSqlReader = new CSqlReader()) {
+			Assert.Equal(1, pFilter.Invoke(pSqlReader, new object[] { 53, 0x3FFFFFFu }));
+			Assert.Equal(0, pFilter.Invoke(pSqlReader, new object[] { 53, 0x1FFFFFFu }));
 		}
 	}
 }
