@@ -52,7 +52,6 @@ public class CSqlReader
     }
 
 	void OnReturn() {
-		ReleaseServerConnection();
     }
 
 	/// <summary>
