@@ -109,9 +109,8 @@ public class CSqlServerStandIn
 	byte[] Answer(int nType, byte[] arrData) {
 		MemoryStream pReply = new MemoryStream();
 		BinaryWriter w = new BinaryWriter(pReply);
-		string[] arrVersion = m_strVersion.Split('.');
-		int nBuild = int.Parse(arrVersion[2]);
-		byte[] arrVersionBytes = { byte.Parse(arrVersion[0]), byte.Parse(arrVersion[1]), (byte)(nBuild >> 8), (byte)nBuild };
+		int[] arrVersion = Array.ConvertAll(m_strVersion.Split('.'), int.Parse);
+		byte[] arrVersionBytes = { (byte)arrVersion[0], (byte)arrVersion[1], (byte)(arrVersion[2] >> 8), (byte)arrVersion[2] };
 
 		if(0x12 == nType) {
 			// PRELOGIN: VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS, terminator.
@@ -192,8 +191,8 @@ public class CSqlServerStandIn
 		return pReply.ToArray();
 	}
 
-	void Query(BinaryWriter w, string strText, string[] arrVersion) {
-		int nMicrosoftVersion = (int.Parse(arrVersion[0]) << 24) | (int.Parse(arrVersion[1]) << 16) | int.Parse(arrVersion[2]);
+	void Query(BinaryWriter w, string strText, int[] arrVersion) {
+		int nMicrosoftVersion = (arrVersion[0] << 24) | (arrVersion[1] << 16) | arrVersion[2];
 
 		if(strText.Contains("host_platform")) {
 			// The server information that SMO reads on connect.
@@ -225,9 +224,9 @@ public class CSqlServerStandIn
 
 					arrColumns[i] = pColumns[i].Groups[2].Value;
 					switch(arrColumns[i]) {
-						case "VersionMajor": arrRow[i] = int.Parse(arrVersion[0]); break;
-						case "VersionMinor": arrRow[i] = int.Parse(arrVersion[1]); break;
-						case "BuildNumber": arrRow[i] = int.Parse(arrVersion[2]); break;
+						case "VersionMajor": arrRow[i] = arrVersion[0]; break;
+						case "VersionMinor": arrRow[i] = arrVersion[1]; break;
+						case "BuildNumber": arrRow[i] = arrVersion[2]; break;
 						case "Edition": arrRow[i] = "Developer Edition (64-bit)"; break;
 						case "EngineEdition": arrRow[i] = 3; break;
 						case "Name": arrRow[i] = strDatabase; break;
