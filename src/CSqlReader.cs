@@ -255,7 +255,7 @@ public class CSqlReader
 		SmtpClient smtpServer = null;
 		string strCC;
 		string strBCC;
-		string strTempCommand;
+		string strLogin;
 		string strPassword;
 		int nPort;
 		string strTo;
@@ -270,7 +270,7 @@ public class CSqlReader
 		strBCC = String.Empty;
 		strSubject = objMailData.Subject;
 		smtpServerAddress = objMailData.SMTPClient;
-		strTempCommand = objMailData.SMTPLogin;
+		strLogin = objMailData.SMTPLogin;
 		strPassword = objMailData.SMTPPassword;
 		strHTMLBody = objMailData.Body;
 		nPort = objMailData.SMTPPort;
@@ -295,8 +295,8 @@ public class CSqlReader
 			// replaces any credentials already assigned. An empty login leaves the default
 			// credentials of the process in use.
 			smtpServer.UseDefaultCredentials = true;
-			if(strTempCommand != String.Empty) {
-				smtpAccount = new NetworkCredential(strTempCommand, strPassword);
+			if(strLogin != String.Empty) {
+				smtpAccount = new NetworkCredential(strLogin, strPassword);
 				smtpServer.Credentials = smtpAccount;   //credentials.
 			}
 
