@@ -32,9 +32,9 @@ public class CSqlReader
 	/// finally block disposes the base before the exception leaves the constructor.
 	/// </summary>
 	public CSqlReader() {
-		bool bLogException;
+		bool bConstructed;
 
-		bLogException = false;
+		bConstructed = false;
 
 		try {
 			// This replaces the Server already created by the base constructor.
@@ -42,10 +42,10 @@ public class CSqlReader
 
 			m_strTempTableName = "Temp1";
 
-			bLogException = true;
+			bConstructed = true;
         }
 		finally {
-			if(!bLogException) {
+			if(!bConstructed) {
 				base.Dispose(true);
             }
         }
