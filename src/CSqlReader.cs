@@ -60,6 +60,8 @@ public class CSqlReader
 	/// </summary>
 	public int GetServerConnection() {
 		try {
+			Disconnect();
+			m_pServer = new Server();
 			m_pServer.ConnectionContext.ServerInstance = m_strServerName;
 			m_pServer.ConnectionContext.LoginSecure = m_bWinAuthentication;
 			if(!m_bWinAuthentication) {

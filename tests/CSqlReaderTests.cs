@@ -79,7 +79,9 @@ public class CSqlReaderTests
 			pSqlReader.ReleaseServerConnection();
 			Assert.Equal(0, pSqlReader.GetVersionMajor());
 
-			pSqlReader = Connect(pStandIn, "secret", 1);
+			Assert.Equal(1, pSqlReader.GetServerConnection());
+			Assert.Equal(16, pSqlReader.GetVersionMajor());
+
 			pSqlReader.Dispose();
 			Assert.Equal(0, pSqlReader.GetVersionMajor());
 		}
